@@ -214,6 +214,9 @@ public partial class AddDeviceWizardView : UserControl
         // Finish does nothing unless step 2 created a device.
         if (_wizardDevice == null) return;
         AppSettings.Instance.AddDevice(_wizardDevice);
+        // The device page takes the device over; the hidden info card would otherwise react to its
+        // connection too (LED query, firmware prompt).
+        WizardN1View.Device = null;
         Finished?.Invoke(this, _wizardDevice);
     }
 

@@ -759,7 +759,7 @@ public partial class DeviceN1DetailView : UserControl
         {
             if (text[i] == '\n' && ++lineCount > MaxDevDataLines)
             {
-                DevDataBox.Text = text.Substring(i + 1);
+                DevDataBox.Text = text.Substring(text.IndexOf('\n') + 1);
                 break;
             }
         }
@@ -1381,6 +1381,17 @@ public partial class DeviceN1DetailView : UserControl
         fraction = Math.Clamp(fraction, 0, 1);
         slider.Value = slider.Minimum + (slider.Maximum - slider.Minimum) * fraction;
         e.Handled = true;
+    }
+
+    // 沿可视树向上查找指定类型的父元素，找不到时返回 null
+    private static T? FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+    {
+        DependencyObject? current = child;
+        while (current is not null and not T)
+        {
+            current = VisualTreeHelper.GetParent(current);
+        }
+        return current as T;
     }
 
     // 连接后查询固件版本，低于要求时提示升级

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using pc2.Debug;
 using pc2.Localization;
 using pc2.Models;
 

@@ -4,17 +4,6 @@ using LibreHardwareMonitor.Hardware;
 
 namespace pc2.Services;
 
-/// <summary>设备视图中一个 GPU 可用的传感器信息</summary>
-public sealed record GpuSensorInfo(string Name, bool HasLoad, bool HasTemperature);
-
-/// <summary>一次采集得到的指标值</summary>
-public readonly record struct MetricsSample(
-    double CpuPercent,
-    double MemoryPercent,
-    IReadOnlyList<double> GpuLoad,
-    IReadOnlyList<double> GpuTempC,
-    double GpuMaxLoad);
-
 /// <summary>
 /// 系统指标：通过 LibreHardwareMonitorLib 进程内直接读取硬件传感器
 /// （CPU/内存负载、GPU 负载与温度）。
@@ -110,7 +99,7 @@ public static class SystemMetrics
     {
         lock (Gate)
         {
-            // When the library is not open, the default sample is returned: zero percents and null
+            // When the library is not open, the default sample is returned: NaN percents and empty
             // GPU lists.
             if (_computer == null)
                 return new MetricsSample();

@@ -32,6 +32,11 @@ public static class UpdateService
     const string UpdateJsonUrl = "https://updates.example/update.json";
 
     /// <summary>
+    /// Environment variable that, when set, replaces UpdateJsonUrl; read at each check.
+    /// </summary>
+    const string UpdateUrlVariable = "PC2_UPDATE_URL";
+
+    /// <summary>
     /// The 10-second timeout bounds the check. A timeout surfaces as an exception and is reported
     /// as Failed.
     /// </summary>
@@ -56,7 +61,7 @@ public static class UpdateService
     {
         try
         {
-            var json = await Http.GetStringAsync(UpdateJsonUrl);
+            var json = await Http.GetStringAsync(Environment.GetEnvironmentVariable(UpdateUrlVariable) ?? UpdateJsonUrl);
             var info = JsonSerializer.Deserialize<UpdateInfo>(json, JsonOpts);
             // A missing or unparseable LatestVersion cannot be compared, so the check reports
             // Failed instead of guessing.
