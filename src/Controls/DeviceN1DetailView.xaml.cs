@@ -126,7 +126,8 @@ public partial class DeviceN1DetailView : UserControl
         _ledSendTimer.Tick += (_, _) => FlushPendingLed();
 
         DeviceServiceManager.Instance.ConnectionChanged += OnDeviceConnectionChanged;
-        ThemeManager.ThemeChanged += OnThemeChanged;
+        // Subscribed on every load, since unloading unsubscribes it.
+        Loaded += (_, _) => ThemeManager.ThemeChanged += OnThemeChanged;
 
         // Unloading stops the simulation timer, so no ticks post UI work to a view that has left
         // the tree.

@@ -58,13 +58,23 @@ namespace pc2.Controls
             }
         }
 
+        // Whether the row under the mouse was already selected when the button went down; the
+        // list selects a new row on mouse down and raises SelectionChanged for it then.
+        private bool _pressedOnSelected;
+
+        private void DeviceList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            var item = DeviceList.ContainerFromElement(e.OriginalSource as DependencyObject) as ListBoxItem;
+            _pressedOnSelected = item?.IsSelected == true;
+        }
+
         /// <summary>
         /// SelectionChanged does not fire when the already selected item is clicked, so this
         /// re-raises the event for that case.
         /// </summary>
         private void DeviceList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (DeviceList.SelectedItem == null) return;
+            if (DeviceList.SelectedItem == null || !_pressedOnSelected) return;
 
             // Resolves the clicked row from the element that was hit; clicks on empty list space
             // give null and are ignored.

@@ -259,47 +259,48 @@ public sealed class SerialCommunicationService : IDeviceService
             lock (_rxLock)
             {
                 // Reading under the receive lock keeps WaitForResponse from seeing a half-appended
-                // buffer.
+                // buffer. Lines are split and raised under it too, so receive events that overlap
+                // on thread-pool threads keep their chunks in order.
                 int n = _port!.BytesToRead;
                 buffer = new byte[n];
                 _port.Read(buffer, 0, n);
                 _rxBuffer.AddRange(buffer);
-            }
 
-            // 按换行符拆出固件响应行，解析 OK dash=N [ver=N] 更新设备运行状态与实际固件版本
-            _lineBuffer.Append(Encoding.ASCII.GetString(buffer));
-            while (true)
-            {
-                // A partial line stays in the buffer until its newline arrives in a later event.
-                string text = _lineBuffer.ToString();
-                int nl = text.IndexOf('\n');
-                if (nl < 0)
+                // 按换行符拆出固件响应行，解析 OK dash=N [ver=N] 更新设备运行状态与实际固件版本
+                _lineBuffer.Append(Encoding.ASCII.GetString(buffer));
+                while (true)
                 {
-                    break;
-                }
-                string line = text.Substring(0, nl).TrimEnd('\r');
-                _lineBuffer.Remove(0, nl + 1);
-                const string DashPrefix = "OK dash=";
-                if (line.StartsWith(DashPrefix, StringComparison.Ordinal))
-                {
-                    // 响应形如 "OK dash=1 ver=2"：分别解析 dash 与可选的固件版本
-                    string rest = line.Substring(DashPrefix.Length).Trim();
-                    int sp = rest.IndexOf(' ');
-                    string dashPart = sp < 0 ? rest : rest.Substring(0, sp);
-                    // Any dash value other than "1" is stored as 0, not as unknown.
-                    DeviceDashOn = dashPart == "1" ? 1 : 0;
-                    const string VerKey = "ver=";
-                    int vIdx = rest.IndexOf(VerKey, StringComparison.Ordinal);
-                    // ver= is optional; when it is missing or not a number the last known version
-                    // is kept.
-                    if (vIdx >= 0 && int.TryParse(rest.Substring(vIdx + VerKey.Length).Trim(), out int fw))
+                    // A partial line stays in the buffer until its newline arrives in a later event.
+                    string text = _lineBuffer.ToString();
+                    int nl = text.IndexOf('\n');
+                    if (nl < 0)
                     {
-                        DeviceFirmwareVersion = fw;
+                        break;
                     }
-                }
+                    string line = text.Substring(0, nl).TrimEnd('\r');
+                    _lineBuffer.Remove(0, nl + 1);
+                    const string DashPrefix = "OK dash=";
+                    if (line.StartsWith(DashPrefix, StringComparison.Ordinal))
+                    {
+                        // 响应形如 "OK dash=1 ver=2"：分别解析 dash 与可选的固件版本
+                        string rest = line.Substring(DashPrefix.Length).Trim();
+                        int sp = rest.IndexOf(' ');
+                        string dashPart = sp < 0 ? rest : rest.Substring(0, sp);
+                        // Any dash value other than "1" is stored as 0, not as unknown.
+                        DeviceDashOn = dashPart == "1" ? 1 : 0;
+                        const string VerKey = "ver=";
+                        int vIdx = rest.IndexOf(VerKey, StringComparison.Ordinal);
+                        // ver= is optional; when it is missing or not a number the last known version
+                        // is kept.
+                        if (vIdx >= 0 && int.TryParse(rest.Substring(vIdx + VerKey.Length).Trim(), out int fw))
+                        {
+                            DeviceFirmwareVersion = fw;
+                        }
+                    }
 
-                // 逐行派发原始固件响应，供需逐行匹配的命令解析使用
-                DataReceived?.Invoke(this, line);
+                    // 逐行派发原始固件响应，供需逐行匹配的命令解析使用
+                    DataReceived?.Invoke(this, line);
+                }
             }
             Log($"设备 [{Device.Name}] 收到 {buffer.Length} 字节");
         }

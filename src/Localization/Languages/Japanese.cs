@@ -8,9 +8,8 @@ namespace pc2.Localization.Languages;
 public static class Japanese
 {
     /// <summary>
-    /// Japanese string table with the same keys as the English one. It has no "Restart" entry, so
-    /// any lookup of that key finds nothing in this table. Keep {0} placeholders intact in
-    /// translated text.
+    /// Japanese string table with the same keys as the English one. Keep {0} placeholders intact
+    /// in translated text.
     /// </summary>
     public static Dictionary<string, string> Strings { get; } = new()
     {
@@ -102,6 +101,7 @@ public static class Japanese
         { "Connect", "接続" },
         { "Disconnect", "切断" },
         { "ConnectFailed", "接続に失敗しました。シリアルポートを確認してください" },
+        { "Restart", "デバイスを再起動" },
         { "DeviceName", "デバイス名" },
         { "DeviceAddress", "デバイスアドレス" },
         { "SerialPort", "シリアルポート" },
