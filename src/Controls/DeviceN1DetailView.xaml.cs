@@ -318,14 +318,14 @@ public partial class DeviceN1DetailView : UserControl
 
         var gpuList = SystemMetrics.Gpus;
         // 多张显卡时在名称中附加序号
-        Func<int, string> Node = i => gpuList.Count > 1 ? i.ToString() : string.Empty;
+        Func<int, string> indexSuffix = i => gpuList.Count > 1 ? i.ToString() : string.Empty;
         for (int i = 0; i < gpuList.Count; i++)
         {
             if (gpuList[i].HasLoad)
             {
                 _gaugeOptions.Add(new GaugeOption(
                     $"GPU{i}L",
-                    string.Format(t["GaugeGpuUsage"], Node(i)),
+                    string.Format(t["GaugeGpuUsage"], indexSuffix(i)),
                     gpuList[i].Model,
                     MetricKind.Percent,
                     i));
@@ -338,7 +338,7 @@ public partial class DeviceN1DetailView : UserControl
             {
                 _gaugeOptions.Add(new GaugeOption(
                     $"GPU{i}T",
-                    string.Format(t["GaugeGpuTemp"], Node(i)),
+                    string.Format(t["GaugeGpuTemp"], indexSuffix(i)),
                     gpuList[i].Model,
                     MetricKind.Temperature,
                     i));
@@ -795,17 +795,17 @@ public partial class DeviceN1DetailView : UserControl
     {
         try
         {
-            var s = SystemMetrics.Collect();
-            // a/ta come from the left (B) key and b/tb from the right (A) key. So AP is the right
+            var sample = SystemMetrics.Collect();
+            // left comes from the left (B) key and right from the right (A) key. So AP is the right
             // gauge's percent and BP the left's, matching the device's A/B naming.
-            var (a, ta) = GaugeEval.Evaluate(_gaugeBKey, s);
-            var (b, tb) = GaugeEval.Evaluate(_gaugeAKey, s);
-            var ap = GaugeEval.ToPercent(b);
-            var bp = GaugeEval.ToPercent(a);
+            var (left, leftText) = GaugeEval.Evaluate(_gaugeBKey, sample);
+            var (right, rightText) = GaugeEval.Evaluate(_gaugeAKey, sample);
+            var ap = GaugeEval.ToPercent(right);
+            var bp = GaugeEval.ToPercent(left);
             Dispatcher.BeginInvoke(() =>
             {
-                LeftGaugeValue.Text = ta;
-                RightGaugeValue.Text = tb;
+                LeftGaugeValue.Text = leftText;
+                RightGaugeValue.Text = rightText;
                 AppendDevData($"AP {ap} BP {bp}", true);
             });
         }
@@ -1414,7 +1414,7 @@ public partial class DeviceN1DetailView : UserControl
             // about 2.5 s, and -1 means no version was read.
             for (int i = 0; i < 10 && deviceVersion < 0; i++)
             {
-                deviceVersion = pc2.Services.DeviceServiceManager.Instance.GetFirmwareVersion(deviceId);
+                deviceVersion = DeviceServiceManager.Instance.GetFirmwareVersion(deviceId);
                 if (deviceVersion < 0)
                 {
                     Thread.Sleep(250);
@@ -1478,7 +1478,7 @@ public partial class DeviceN1DetailView : UserControl
                 int idx = line.IndexOf('=');
                 if (idx <= 0 || !line.AsSpan(0, idx).Trim().Equals(key.AsSpan(), StringComparison.Ordinal))
                     continue;
-                return int.TryParse(line[(idx + 1)..].Trim(), out int vv) ? vv : 0;
+                return int.TryParse(line[(idx + 1)..].Trim(), out int value) ? value : 0;
             }
             return 0;
         }
