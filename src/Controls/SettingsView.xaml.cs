@@ -220,7 +220,7 @@ namespace pc2.Controls
                 {
                     b.BorderBrush = string.Equals(hex, current, StringComparison.OrdinalIgnoreCase)
                         ? new SolidColorBrush(Color.FromRgb(0x33, 0x33, 0x33))
-                        : System.Windows.Media.Brushes.Transparent;
+                        : Brushes.Transparent;
                 }
             }
         }

@@ -10,10 +10,10 @@ namespace pc2.Controls
 {
     public partial class SidebarView : UserControl
     {
-        private static readonly System.Windows.Media.Brush _activeBg = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xDC, 0xE7, 0xF7));
-        private static readonly System.Windows.Media.Brush _activeFg = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1A, 0x6F, 0xC4));
-        private static readonly System.Windows.Media.Brush _inactiveBg = System.Windows.Media.Brushes.Transparent;
-        private static readonly System.Windows.Media.Brush _inactiveFg = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x44, 0x44, 0x44));
+        private static readonly Brush _activeBg = new SolidColorBrush(Color.FromRgb(0xDC, 0xE7, 0xF7));
+        private static readonly Brush _activeFg = new SolidColorBrush(Color.FromRgb(0x1A, 0x6F, 0xC4));
+        private static readonly Brush _inactiveBg = Brushes.Transparent;
+        private static readonly Brush _inactiveFg = new SolidColorBrush(Color.FromRgb(0x44, 0x44, 0x44));
 
         public SidebarView()
         {
