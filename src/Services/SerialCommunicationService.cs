@@ -109,7 +109,7 @@ public sealed class SerialCommunicationService : IDeviceService
     {
         // ReadTimeout reuses the 2000 ms handshake wait; reads here happen only in the receive
         // handler.
-        var port = new SerialPort(Device.Port)
+        return new SerialPort(Device.Port)
         {
             BaudRate = 115200,
             DataBits = 8,
@@ -119,8 +119,6 @@ public sealed class SerialCommunicationService : IDeviceService
             ReadTimeout = HandshakeTimeoutMs,
             WriteTimeout = 500,
         };
-
-        return port;
     }
 
     /// <summary>打开串口，最多尝试 3 次；尚在枚举过程中的设备会前 1~2 次失败，后续成功</summary>
