@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace pc2.Services;
 
+public enum MetricKind { Percent, Temperature }
+
 /// <summary>单个 GPU 传感器的元数据（型号与可用量值类型）。</summary>
 public sealed record GpuSensorInfo(string Model, bool HasLoad, bool HasTemperature);
 

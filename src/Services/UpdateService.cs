@@ -21,6 +21,11 @@ public class UpdateInfo
     public string[]? Notes { get; set; }
 }
 
+/// <summary>
+/// Failed is the first member and so the default value.
+/// </summary>
+public enum UpdateCheckStatus { Failed, UpToDate, Available, Required }
+
 public class UpdateCheckResult
 {
     public UpdateCheckStatus Status { get; init; }
